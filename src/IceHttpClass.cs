@@ -45,6 +45,7 @@ namespace IceHttpClass
                 HttpWebResponse webResponse = null;
                 webRequest = (HttpWebRequest)WebRequest.Create(Url);
                 webRequest.ReadWriteTimeout = ReadWriteTimeout;
+                webRequest.KeepAlive = KeppAlive;
                 webRequest.Accept = "*/*";
                 webRequest.UserAgent = UserAgent;
                 webRequest.ContentType = ContentType;
@@ -124,6 +125,7 @@ namespace IceHttpClass
                 HttpWebResponse webResponse = null;
                 webRequest = (HttpWebRequest)WebRequest.Create(Url);
                 webRequest.ReadWriteTimeout = ReadWriteTimeout;
+                webRequest.KeepAlive = KeppAlive;
                 webRequest.Accept = "*/*";
                 webRequest.UserAgent = UserAgent;
                 webRequest.ContentType = ContentType;
