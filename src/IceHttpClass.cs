@@ -86,9 +86,10 @@ namespace IceHttpClass
 
                 // The body is written only after every header and the proxy are set, because
                 // headers cannot change once the request stream is open.
-                Stream requestStream = webRequest.GetRequestStream();
-                requestStream.Write(bytes, 0, bytes.Length);
-                requestStream.Close();
+                using (Stream requestStream = webRequest.GetRequestStream())
+                {
+                    requestStream.Write(bytes, 0, bytes.Length);
+                }
                 webResponse = (HttpWebResponse)webRequest.GetResponse();
                 // AllowAutoRedirect normally follows a 302 before this point. Statuses of 400 and
                 // above make GetResponse throw, so they come back through the catch as "Error :"
@@ -276,7 +277,7 @@ namespace IceHttpClass
                 // Bend is set before handlers run, so a handler sees the request as finished.
                 // Handlers run on the worker thread, not on the thread that called Start.
                 Bend = true;
-                if (OnDataEvent != null) OnDataEvent(this, new EventArgs());
+                OnDataEvent?.Invoke(this, new EventArgs());
             }
         }
     }
