@@ -254,8 +254,7 @@ namespace IceHttpClass
         }
         public void Start()
         {
-            ParameterizedThreadStart Pts = new ParameterizedThreadStart(start);
-            ThreadObject = new Thread(Pts);
+            ThreadObject = new Thread(start);
             ThreadObject.Start(this);
         }
         private void start(Object Obj)
